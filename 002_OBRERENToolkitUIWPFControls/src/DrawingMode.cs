@@ -1,0 +1,14 @@
+namespace OBREREN.Toolkit.UI.WPF.Controls
+{
+    public enum DrawingMode
+    {
+        Angle,
+        Line,
+        MultiLine,
+        Rectangle,
+        Ellipse,
+        Text,
+        Arrow,
+        Rubber
+    }
+}

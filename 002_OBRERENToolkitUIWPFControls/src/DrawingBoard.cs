@@ -45,6 +45,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
         public static readonly DependencyProperty StrokeProperty;
         public static readonly DependencyProperty StrokeThicknessProperty;
         private readonly List<Point> anglePoint = new List<Point>();
+        private readonly Stack<List<FrameworkElement>> undoneObjects = new Stack<List<FrameworkElement>>();
         private readonly Binding bindingVisibility = new Binding();
         private FrameworkElement currentDraw;
         private ObservableCollection<FrameworkElement> children = new ObservableCollection<FrameworkElement>();
@@ -440,12 +441,24 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
 
         public void Undo()
         {
-            
+            if (currentDraw != null)
+                ObjectCancelRequest(currentDraw);
+
+            if (Children.Count == 0) return;
+
+            string lastTag = Children[Children.Count - 1].Tag.ToString();
+            undoneObjects.Push(new List<FrameworkElement>(Children).FindAll(element => element.Tag.ToString() == lastTag));
+            RemoveAt(lastTag);
         }
 
         public void Redo()
         {
-           
+            if (undoneObjects.Count == 0) return;
+
+            foreach (FrameworkElement element in undoneObjects.Pop())
+            {
+                Children.Add(element);
+            }
         }
 
         public void Clear()
@@ -488,6 +501,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
         public void ObjectDrawedRequest(FrameworkElement draw)
         {
             countDraw++;
+            undoneObjects.Clear();
             currentDraw = null;
             anglePoint.Clear();
             Calcul = 0;
@@ -803,12 +817,14 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                     break;
                 case DrawingMode.Arrow:
                     Arrow currentArrow  = currentDraw as Arrow;
+                    if (currentArrow == null) break;
                     FixedArrow(currentArrow, MousePoint);
 
                     ObjectDrawedRequest(currentArrow);
                     break;
                 case DrawingMode.MultiLine:
                     Line multiLine = currentDraw as Line;
+                    if (multiLine == null) break;
                     FixedLine(multiLine, MousePoint);
                     FixedMeasure(DrawingMode);
 

@@ -351,6 +351,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                 lineString = reader.ReadLine();
 
                 FontSize = Convert.ToDouble(lineString);
+                int firstDraw = countDraw;
 
                 while ((lineString = reader.ReadLine()) != null)
                 {
@@ -427,6 +428,10 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                             loadAsTextBlock.MouseMove += OnDrawingMouseMove;
                             loadAsTextBlock.MouseLeftButtonDown += OnDrawingMouseLeftButtonDown;
                         }
+
+                        int loadDraw = firstDraw + Convert.ToInt32(load.Tag.ToString().Substring(3));
+                        load.Tag = load.Tag.ToString().Substring(0, 3) + loadDraw;
+                        countDraw = Math.Max(countDraw, loadDraw + 1);
 
                         Children.Add(load);
                     }
@@ -564,7 +569,8 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                     else
                     {
                         measureBinding = bindingBase as MultiBinding;
-                        measure = (double) measureBinding.Bindings[1].FallbackValue;
+                        textBlock.SetBinding(TextBlock.TextProperty, drawingBoard.GetBindingGrabMouseDistance());
+                        continue;
                     }
 
                     textBlock.SetBinding(TextBlock.TextProperty, drawingBoard.GetBindingFixedDistance(measure, (string)e.NewValue));
@@ -669,6 +675,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
             switch (DrawingMode)
             {
                 case DrawingMode.Line:
+                    if (currentDraw == null) break;
                     if (specialLine)
                     {
                         Line currentLine    = currentDraw as Line;

@@ -568,7 +568,6 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                     }
                     else
                     {
-                        measureBinding = bindingBase as MultiBinding;
                         textBlock.SetBinding(TextBlock.TextProperty, drawingBoard.GetBindingGrabMouseDistance());
                         continue;
                     }

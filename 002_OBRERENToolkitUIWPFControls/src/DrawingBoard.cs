@@ -212,9 +212,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
             if (Children.Count == 0) return;
 
             SaveFileDialog dialog = new SaveFileDialog {InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal)};
-            StringBuilder extensions = new StringBuilder("Document Xml|*.xml;*.xml");
-
-            dialog.Filter = extensions.ToString();
+            dialog.Filter = "Document Xml|*.xml;*.xml";
             dialog.ShowDialog();
 
             if (string.IsNullOrEmpty(dialog.FileName) == false)
@@ -291,9 +289,9 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
                         {
                             BindingBase bindingBase         = BindingOperations.GetBindingBase(element, TextBlock.TextProperty);
                             MultiBinding measureBinding     = bindingBase as MultiBinding;
-                            double originN                  = (double) measureBinding.ConverterParameter;
+                            double measure                  = (double) measureBinding.ConverterParameter;
 
-                            textBlock.Text = originN.ToString();
+                            textBlock.Text = measure.ToString();
                         }
 
                         textBlock.Margin = new Thickness(textBlock.Margin.Left / width, textBlock.Margin.Top / height, 0, 0);
@@ -315,9 +313,7 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
         public void LoadShowDialog(bool append)
         {
             OpenFileDialog dialog = new OpenFileDialog { InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) };
-            StringBuilder extensions = new StringBuilder("Document Xml|*.xml;*.xml");
-
-            dialog.Filter = extensions.ToString();
+            dialog.Filter = "Document Xml|*.xml;*.xml";
             dialog.Multiselect = false;
 
             DialogResult result = dialog.ShowDialog();
@@ -1248,30 +1244,25 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
 
         private double GetRatioValue(Orientation orientation, double value)
         {
-            double result;
             if (orientation == Orientation.Horizontal)
-                result = value / ActualWidth;
+                return value / ActualWidth;
             else
-                result = value / ActualHeight;
-            return result;
+                return value / ActualHeight;
         }
 
         private Point GetRatioPoint(Point point)
         {
-            Point result = new Point(point.X / ActualWidth, point.Y / ActualHeight);
-            return result;
+            return new Point(point.X / ActualWidth, point.Y / ActualHeight);
         }
 
         private Thickness GetRatioMargin(Thickness margin)
         {
-            Thickness result = new Thickness(margin.Left / ActualWidth, margin.Top / ActualHeight, 0, 0);
-            return result;
+            return new Thickness(margin.Left / ActualWidth, margin.Top / ActualHeight, 0, 0);
         }
 
         private Thickness GetRatioMargin(Point point)
         {
-            Thickness result = new Thickness(point.X / ActualWidth, point.Y / ActualHeight, 0, 0);
-            return result;
+            return new Thickness(point.X / ActualWidth, point.Y / ActualHeight, 0, 0);
         }
 
         private BindingBase GetBindingFixedAlignementValue(Orientation orientation, double value)
@@ -1346,13 +1337,13 @@ namespace OBREREN.Toolkit.UI.WPF.Controls
 
         private BindingBase GetBindingGrabMouseAngle()
         {
-            Binding multiBinding     = new Binding
+            Binding binding          = new Binding
                                             {
                                                 StringFormat = "{0:#.00 °}",
                                                 Source = this,
                                                 Path = new PropertyPath("Calcul")
                                             };
-            return multiBinding;
+            return binding;
         }
 
         #endregion

@@ -34,8 +34,7 @@ namespace EDIs.Bridge.Model
             {
                 if (hWnd != IntPtr.Zero)
                 {
-                    int maxLength = 0;
-                    maxLength = User32.GetWindowTextLength(hWnd);
+                    int maxLength = User32.GetWindowTextLength(hWnd);
                     // GetWindowText copies at most capacity minus one characters plus a null, so a
                     // 5-character title needs capacity 6.
                     StringBuilder builder = new StringBuilder(maxLength + 1);
